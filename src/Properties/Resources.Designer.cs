@@ -1,0 +1,42 @@
+using System.Globalization;
+using System.Resources;
+using System.Runtime.CompilerServices;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.CodeDom.Compiler;
+
+namespace main_executable.Properties
+{
+  [GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
+  [DebuggerNonUserCode()]
+  [CompilerGenerated()]
+  internal class Resources
+  {
+    private static ResourceManager? resourceMan;
+    private static CultureInfo? resourceCulture;
+
+    internal Resources() { }
+
+    [EditorBrowsable(EditorBrowsableState.Advanced)]
+    internal static ResourceManager ResourceManager
+    {
+      get
+      {
+        if ((resourceMan == null))
+        {
+          var result = new ResourceManager("main_executable.Properties.Resources", typeof(Resources).Assembly);
+          resourceMan = result;
+        }
+
+        return resourceMan!;
+      }
+    }
+
+    [EditorBrowsable(EditorBrowsableState.Advanced)]
+    internal static CultureInfo? Culture
+    {
+      get { return resourceCulture; }
+      set { resourceCulture = value; }
+    }
+  }
+}
