@@ -55,20 +55,18 @@ namespace main_executable
       AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
       {
         Logger.Instance.Log("AssemblyResolve " + args.Name);
+        // The full name is marked while this request runs and unmarked in finally, so only a
+        // nested request for the same name during loading sees it as already tried.
+        var alreadyTried = !recursivelyTriedAssemblies.Add(args.Name);
         try
         {
-          // The full name is marked while this request runs and unmarked in finally, so only a
-          // nested request for the same name during loading sees it as already tried.
-          recursivelyTriedAssemblies.Add(args.Name);
-
           // Versuche die Assembly über den CWD aufzufinden
           var reqAsmName = new AssemblyName(args.Name);
-          // Cache keys are lower-cased simple names, so every version and casing of one assembly
-          // shares a single cache entry and the first loaded copy is returned for all later
-          // requests.
           var lowerAsmName = reqAsmName.Name!.ToLowerInvariant();
+          // Cache keys are lower-cased requested full names, so each requested version has its own entry.
+          var cacheKey = args.Name.ToLowerInvariant();
 
-          if (loadedAssemblies.TryGetValue(lowerAsmName, out Assembly? asm))
+          if (loadedAssemblies.TryGetValue(cacheKey, out Assembly? asm))
             return asm;
 
           var execDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)!;
@@ -88,7 +86,7 @@ namespace main_executable
             if (dllName != null && File.Exists(dllName))
             {
               asm = Assembly.LoadFile(dllName);
-              loadedAssemblies[lowerAsmName] = asm;
+              loadedAssemblies[cacheKey] = asm;
               return asm;
             }
           }
@@ -106,7 +104,7 @@ namespace main_executable
             if (dllName != null && File.Exists(dllName))
             {
               asm = Assembly.LoadFile(dllName);
-              loadedAssemblies[lowerAsmName] = asm;
+              loadedAssemblies[cacheKey] = asm;
 
               return asm;
             }
@@ -117,7 +115,7 @@ namespace main_executable
             // Falls bereits versucht wurde, die Assembly zu suchen, laden wir sie dennoch,
             // aber womöglich unter einem anderen Namen. Das ist theoretisch = DLL-Hell oder Hotplugging!
             // Wenn bereits geladen, sollte eine 2. DLL dieses Namens nicht geladen werden können.
-            if (recursivelyTriedAssemblies.Contains(args.Name))
+            if (alreadyTried)
             {
               // A nested request for a name already being resolved loads the "_2" copy instead,
               // because a second copy under the same file name would not load alongside the first.
@@ -125,7 +123,7 @@ namespace main_executable
             }
 
             asm = Assembly.LoadFile(modulePath);
-            loadedAssemblies[lowerAsmName] = asm;
+            loadedAssemblies[cacheKey] = asm;
             return asm;
           }
           else
@@ -141,7 +139,8 @@ namespace main_executable
         }
         finally
         {
-          recursivelyTriedAssemblies.Remove(args.Name);
+          if (!alreadyTried)
+            recursivelyTriedAssemblies.Remove(args.Name);
         }
       };
     }
