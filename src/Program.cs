@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Threading;
 using System.Windows.Forms;
 
 using smoothoperator;
@@ -14,6 +15,8 @@ namespace main_executable
   internal static class Program
   {
     private static int exceptionCounter = 0;
+    [ThreadStatic]
+    private static bool writingFirstChanceException;
 
     /// <summary>
     /// Der Haupteinstiegspunkt für die Anwendung.
@@ -161,7 +164,20 @@ namespace main_executable
 
     private static void CurrentDomain_FirstChanceException(object? sender, FirstChanceExceptionEventArgs e)
     {
-      WriteExceptionFile(e.Exception.ToString());
+      // An exception thrown while the file is written raises this event again on the same thread;
+      // it is neither written nor let out of the handler, so the handler does not recurse.
+      if (writingFirstChanceException)
+        return;
+      writingFirstChanceException = true;
+      try
+      {
+        WriteExceptionFile(e.Exception.ToString());
+      }
+      catch (Exception) { }
+      finally
+      {
+        writingFirstChanceException = false;
+      }
     }
 
     private static void CurrentDomain_UnhandledException(object? sender, UnhandledExceptionEventArgs e)
@@ -171,12 +187,12 @@ namespace main_executable
 
     private static void WriteExceptionFile(string exceptionText)
     {
-      // The counter keeps names unique when several exceptions occur in the same second.
-      exceptionCounter++;
+      // The counter keeps names unique when several exceptions occur in the same second, on any thread.
+      var exceptionNumber = Interlocked.Increment(ref exceptionCounter);
       var logDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log");
       if (!Directory.Exists(logDir))
         Directory.CreateDirectory(logDir);
-      var targetFilePath = Path.Combine(logDir, $"exception_{DateTime.Now:yyyy-MM-dd-HH-mm-ss}_{exceptionCounter}.txt");
+      var targetFilePath = Path.Combine(logDir, $"exception_{DateTime.Now:yyyy-MM-dd-HH-mm-ss}_{exceptionNumber}.txt");
       File.WriteAllText(targetFilePath, exceptionText);
     }
 
