@@ -24,8 +24,7 @@ namespace main_executable.Properties
       {
         if ((resourceMan == null))
         {
-          var result = new ResourceManager("main_executable.Properties.Resources", typeof(Resources).Assembly);
-          resourceMan = result;
+          resourceMan = new ResourceManager("main_executable.Properties.Resources", typeof(Resources).Assembly);
         }
 
         return resourceMan!;
