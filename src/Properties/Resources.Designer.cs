@@ -12,8 +12,8 @@ namespace main_executable.Properties
   [CompilerGenerated()]
   internal class Resources
   {
-    private static ResourceManager? resourceMan;
-    private static CultureInfo? resourceCulture;
+    private static ResourceManager resourceMan;
+    private static CultureInfo resourceCulture;
 
     internal Resources() { }
 
@@ -27,12 +27,12 @@ namespace main_executable.Properties
           resourceMan = new ResourceManager("main_executable.Properties.Resources", typeof(Resources).Assembly);
         }
 
-        return resourceMan!;
+        return resourceMan;
       }
     }
 
     [EditorBrowsable(EditorBrowsableState.Advanced)]
-    internal static CultureInfo? Culture
+    internal static CultureInfo Culture
     {
       get { return resourceCulture; }
       set { resourceCulture = value; }
